@@ -61,8 +61,8 @@ static void Show()
     }
     if (Engine.Find("QuickWardrobe_ProfileTabs") is GameObject tabs)
         Console.WriteLine($"  tabs pinned to {tabs.transform.parent.name} at {((RectTransform)tabs.transform).anchoredPosition}");
-    if (Engine.Find("Status") is GameObject status && status.GetComponent<TextMeshProUGUI>().text.Length > 0)
-        Console.WriteLine("  status: " + status.GetComponent<TextMeshProUGUI>().text.Replace("\n", " / "));
+    if (Engine.Find("Status")?.GetComponent<TextMeshProUGUI>().text is string status && status.Length > 0)
+        Console.WriteLine("  status: " + status.Replace("\n", " / "));
     if (Engine.Find("Question") is GameObject question)
         Console.WriteLine($"  asks: {question.GetComponent<TextMeshProUGUI>().text} [Confirm] [Cancel]");
     var cust = Customization.instance;

@@ -109,8 +109,7 @@ namespace Stubs
                     pb.lockedIcon = Child(go.transform, "Locked", typeof(Image)).GetComponent<Image>();
                     pb.lockedIcon.gameObject.SetActive(!option.unlocked);
                     int index = i;
-                    var kind = type;
-                    go.GetComponent<Button>().onClick.AddListener(() => { if (option.unlocked) pm.SetOption(kind, index); });
+                    go.GetComponent<Button>().onClick.AddListener(() => { if (option.unlocked) pm.SetOption(type, index); });
                     buttons.Add(pb);
                 }
             pm.buttons = buttons.ToArray();
