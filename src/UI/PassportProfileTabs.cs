@@ -165,8 +165,6 @@ namespace QuickWardrobe.UI
             // Alpha is forced to 1 so the confirm panel behind the question is opaque.
             if (bg != null) paper = new Color(bg.color.r, bg.color.g, bg.color.b, 1f);
 
-            int n = builtSlotCount;
-
             var rootGo = new GameObject("QuickWardrobe_ProfileTabs", typeof(RectTransform));
             root = (RectTransform)rootGo.transform;
             root.SetParent(page, false);
@@ -175,11 +173,8 @@ namespace QuickWardrobe.UI
             // tab column sits outside the page, to its left.
             root.pivot = new Vector2(1f, 0.5f);
 
-            for (int i = 0; i < n; i++)
-            {
-                var view = CreateSlot(template, i + 1);
-                views.Add(view);
-            }
+            for (int i = 0; i < builtSlotCount; i++)
+                views.Add(CreateSlot(template, i + 1));
 
             status = NewText(root, "Status", 20f, TextAlignmentOptions.TopRight);
             var st = status.rectTransform;
